@@ -743,9 +743,9 @@ sealed class MainForm : Form
         var total = groups.Sum(group => group.Count());
         pop.Heading(T("Output format", "输出格式"), total == 1 ? groups[0].First().Title : T($"{total} files", $"{total} 个文件"));
         // Widths are given at 96 DPI and scaled, so 380 becomes 570 at 144 DPI.
-        var search = new TextBox { Width = 380 * DeviceDpi / 96, PlaceholderText = T("Search formats", "搜索格式"), Margin = new Padding(0, 0, 0, 6) };
+        var search = new TextBox { Width = Ui.S(this, 380), PlaceholderText = T("Search formats", "搜索格式"), Margin = new Padding(0, 0, 0, 6) };
         pop.Stack.Controls.Add(search);
-        var scroll = new Panel { AutoScroll = true, Width = 400 * DeviceDpi / 96, BackColor = Color.White, Margin = Padding.Empty };
+        var scroll = new Panel { AutoScroll = true, Width = Ui.S(this, 400), BackColor = Color.White, Margin = Padding.Empty };
         var lists = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, BackColor = Color.White, Margin = Padding.Empty };
         scroll.Controls.Add(lists);
         var chips = new List<(PillButton Chip, IGrouping<string, Job> Group, Preset Format)>();
@@ -754,7 +754,7 @@ sealed class MainForm : Form
             var formats = MediaEngine.Options(group.First().Media!).Where(format => group.All(job => MediaEngine.Options(job.Media!).Contains(format))).ToArray();
             var heading = new Label { Text = groups.Length > 1 ? KindName(group.Key) : T("Choose one", "选择一种"), AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(0, 8, 0, 6) };
             lists.Controls.Add(heading);
-            var row = new FlowLayoutPanel { WrapContents = true, Width = 380 * DeviceDpi / 96, AutoSize = true, BackColor = Color.White, Margin = Padding.Empty };
+            var row = new FlowLayoutPanel { WrapContents = true, Width = Ui.S(this, 380), AutoSize = true, BackColor = Color.White, Margin = Padding.Empty };
             foreach (var format in formats)
             {
                 var chip = new PillButton(Look.Chip) { Text = format.Name, Margin = new Padding(0, 0, 6, 6) };
@@ -769,7 +769,7 @@ sealed class MainForm : Form
         }
         lists.PerformLayout();
         // The scroll area fits its content up to 320 logical pixels, and taller lists scroll.
-        scroll.Height = Math.Min(lists.GetPreferredSize(Size.Empty).Height + 4, 320 * DeviceDpi / 96);
+        scroll.Height = Math.Min(lists.GetPreferredSize(Size.Empty).Height + 4, Ui.S(this, 320));
         pop.Stack.Controls.Add(scroll);
         search.TextChanged += (_, _) =>
         {
@@ -817,7 +817,7 @@ sealed class MainForm : Form
         if (Selected is not [{ Media: { }, State: not "working", Download: false } job]) return;
         var pop = new Popover(Font);
         pop.Heading(T("Size limit", "大小上限"), T("Recast lowers quality or dimensions until this file fits. Other files keep their size.", "Recast 会降低画质或尺寸，直到这个文件不超过上限。其他文件不受影响。"));
-        var values = new FlowLayoutPanel { AutoSize = true, WrapContents = true, MaximumSize = new Size(380 * DeviceDpi / 96, 0), BackColor = Color.White, Margin = new Padding(0, 0, 0, 6) };
+        var values = new FlowLayoutPanel { AutoSize = true, WrapContents = true, MaximumSize = new Size(Ui.S(this, 380), 0), BackColor = Color.White, Margin = new Padding(0, 0, 0, 6) };
         (string Name, long? Value)[] choices = [(T("No limit", "不限"), null), ("10 MB", 10_000_000), ("25 MB", 25_000_000), ("50 MB", 50_000_000), ("100 MB", 100_000_000), ("500 MB", 500_000_000)];
         foreach (var (name, bytes) in choices)
         {
@@ -829,14 +829,14 @@ sealed class MainForm : Form
         pop.Stack.Controls.Add(values);
         pop.Caption(T("Custom", "自定义"));
         var custom = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.White, Margin = Padding.Empty };
-        var unit = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 70 * DeviceDpi / 96, Margin = new Padding(0, 2, 8, 0) };
+        var unit = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = Ui.S(this, 70), Margin = new Padding(0, 2, 8, 0) };
         unit.Items.AddRange(["KB", "MB", "GB"]);
         // Picks the unit from the current limit: 25,000,000 selects MB, 750,000 selects KB, and no
         // limit selects MB.
         unit.SelectedIndex = job.Limit == null ? 1 : job.Limit is >= 1_000_000_000 ? 2 : job.Limit is >= 1_000_000 ? 1 : 0;
         // Shows the limit in the chosen unit: 25,000,000 in MB shows 25. With no limit it suggests
         // 20 MB, and the clamp keeps the value within the control's range.
-        var amount = new NumericUpDown { Width = 100 * DeviceDpi / 96, Minimum = 0.001M, Maximum = 100000, DecimalPlaces = 1, Margin = new Padding(0, 2, 8, 0), Value = job.Limit == null ? 20 : Math.Clamp(job.Limit.Value / Multiplier(unit.SelectedIndex), 0.001M, 100000) };
+        var amount = new NumericUpDown { Width = Ui.S(this, 100), Minimum = 0.001M, Maximum = 100000, DecimalPlaces = 1, Margin = new Padding(0, 2, 8, 0), Value = job.Limit == null ? 20 : Math.Clamp(job.Limit.Value / Multiplier(unit.SelectedIndex), 0.001M, 100000) };
         var apply = new PillButton(Look.Primary) { Text = T("Apply", "应用"), Margin = Padding.Empty };
         // Converts back to bytes and truncates to a whole number, so 2.5 MB becomes 2,500,000.
         apply.Click += (_, _) => { ApplyLimit(job, (long)(amount.Value * Multiplier(unit.SelectedIndex))); pop.Close(); };
@@ -901,14 +901,14 @@ sealed class MainForm : Form
         pop.Stack.Controls.Add(quality);
         pop.Caption(T("Maximum width", "最大宽度"));
         var widths = new[] { 0, 1920, 1280, 854, 640, 320 };
-        var width = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 200 * DeviceDpi / 96, Margin = new Padding(0, 0, 0, 4) };
+        var width = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = Ui.S(this, 200), Margin = new Padding(0, 0, 0, 4) };
         width.Items.AddRange([T("Original size", "原尺寸"), "1920 px", "1280 px", "854 px", "640 px", "320 px"]);
         width.SelectedIndex = Math.Max(0, Array.IndexOf(widths, preferences.Width));
         width.SelectedIndexChanged += (_, _) => { preferences.Width = widths[width.SelectedIndex]; Save(); };
         pop.Stack.Controls.Add(width);
         pop.Caption(T("Recast folder", "Recast 文件夹"));
         var folderRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.White, Margin = Padding.Empty };
-        var folderName = new Label { Text = preferences.Folder, AutoSize = false, AutoEllipsis = true, Width = 250 * DeviceDpi / 96, Height = 30 * DeviceDpi / 96, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0, 0, 8, 0) };
+        var folderName = new Label { Text = preferences.Folder, AutoSize = false, AutoEllipsis = true, Width = Ui.S(this, 250), Height = Ui.S(this, 30), TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0, 0, 8, 0) };
         tips.SetToolTip(folderName, preferences.Folder);
         var change = new PillButton(Look.Secondary) { Text = T("Change…", "更改…"), Margin = Padding.Empty };
         // The popover is closed before the modal folder dialog is shown. A new folder affects jobs

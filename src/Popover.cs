@@ -38,7 +38,7 @@ sealed class Popover : ToolStripDropDown
         Font = font;
         Body.Font = font;
         // 16 px at 96 DPI, so 24 px at 144 DPI.
-        Body.Padding = new Padding((int)(16 * DeviceDpi / 96f));
+        Body.Padding = new Padding(Ui.S(this, 16));
         Body.Controls.Add(Stack);
         // The host's autosize is switched off; its size is set from the sheet's preferred size each time it opens.
         host = new(Body) { AutoSize = false, Margin = Padding.Empty, Padding = Padding.Empty };
@@ -55,7 +55,7 @@ sealed class Popover : ToolStripDropDown
         };
         // BeginInvoke defers Dispose until the Closed handlers have returned; after that the
         // instance cannot be opened again.
-        Closed += (_, _) => BeginInvoke(Dispose);
+        Closed += (_, _) => BeginInvoke((Action)Dispose);
     }
 
     /// <summary>The sheet's heading, with an optional line of guidance under it.</summary>
@@ -71,7 +71,7 @@ sealed class Popover : ToolStripDropDown
         if (note != null) Stack.Controls.Add(new Label
         {
             Text = note, AutoSize = true, ForeColor = Theme.Muted, Margin = new(0, 0, 0, 10),
-            MaximumSize = new((int)(360 * DeviceDpi / 96f), 0)
+            MaximumSize = new(Ui.S(this, 360), 0)
         });
         return title;
     }
@@ -101,7 +101,7 @@ sealed class Popover : ToolStripDropDown
         // With alignRight, the sheet's right edge lands 2 px inside area.Right: for area.Right 400
         // and a width of 300, x is 98. Either way the sheet sits 6 px (at 96 DPI) below the area.
         var origin = new Point(alignRight ? area.Right - preferred.Width - 2 : area.X,
-                               area.Bottom + (int)(6 * anchor.DeviceDpi / 96f));
+                               area.Bottom + Ui.S(anchor, 6));
         bool animate = Motion.Enabled;
         // Opacity is set before Show so the first frame is already nearly transparent when
         // animating.
