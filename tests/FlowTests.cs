@@ -77,6 +77,7 @@ public class FlowTests
         window.Get<PillButton>("toConvert").PerformClick();
         window.Until(() => window.Jobs.Count == 2 && !window.Get<bool>("importing"));
         Assert.Equal((0, window.Jobs[0].Output, "waiting"), (window.Page, window.Jobs[1].Source, window.Jobs[1].State));
+        window.Key(Keys.Control | Keys.D3);
         window.Get<PillButton>("clearDone").PerformClick();
         Assert.Equal("waiting", Assert.Single(window.Jobs).State);
         Assert.True(File.Exists(window.Jobs[0].Source));

@@ -15,7 +15,7 @@ public class MediaTests
     static (string Format, string Width) Read(string path)
     {
         using var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries format=format_name:stream=width -of csv=p=0 \"{path}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var lines = probe.StandardOutput.ReadToEnd().Split('\n').Select(line => line.Trim(',', ' ')).Where(line => line.Length > 0).ToArray();
+        var lines = probe.StandardOutput.ReadToEnd().Split('\n').Select(line => line.Trim(',', ' ', '"', '\r')).Where(line => line.Length > 0).ToArray();
         return (lines.Last(), lines.First());
     }
 
@@ -118,6 +118,7 @@ public class MediaTests
                 context.Response.Close();
             }
         });
+        window.Key(Keys.Control | Keys.D2);
         window.Get<LinkField>("linkField").Box.Text = $"http://127.0.0.1:{port}/clip.mp4 ftp://127.0.0.1/a http://user:pw@127.0.0.1/b";
         window.Get<PillButton>("downloadLinks").PerformClick();
         window.Until(() => !window.Get<bool>("downloading"), 120);
