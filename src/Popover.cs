@@ -41,7 +41,8 @@ sealed class Popover : ToolStripDropDown
         Body.Padding = new Padding(Ui.S(this, 16));
         Body.Controls.Add(Stack);
         // The host's autosize is switched off; its size is set from the sheet's preferred size each time it opens.
-        host = new(Body) { AutoSize = false, Margin = Padding.Empty, Padding = Padding.Empty };
+        // The sheet is pinned to the top left, since Mono centres it on the size it had before its own layout ran.
+        host = new(Body) { AutoSize = false, Margin = Padding.Empty, Padding = Padding.Empty, ControlAlign = ContentAlignment.TopLeft };
         Padding = new(1);
         Items.Add(host);
         Renderer = new SheetRenderer();
@@ -54,8 +55,9 @@ sealed class Popover : ToolStripDropDown
             if (Opacity >= 1) fade.Stop();
         };
         // BeginInvoke defers Dispose until the Closed handlers have returned; after that the
-        // instance cannot be opened again.
-        Closed += (_, _) => BeginInvoke((Action)Dispose);
+        // instance cannot be opened again. Escape first ends the keyboard capture that Mono keeps on
+        // a drop-down closed by code, which would otherwise ask the disposed sheet for its handle.
+        Closed += (_, _) => { ProcessDialogKey(Keys.Escape); BeginInvoke((Action)Dispose); };
     }
 
     /// <summary>The sheet's heading, with an optional line of guidance under it.</summary>
