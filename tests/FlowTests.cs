@@ -11,12 +11,6 @@ public class FlowTests
     /// <summary>A clip long enough to still be converting when the test acts on it.</summary>
     const string Long = "-f lavfi -i testsrc=size=1280x720:rate=30:duration=120 -pix_fmt yuv420p -c:v libx264 -preset ultrafast";
 
-    static void Convert(Window window)
-    {
-        window.Get<PillButton>("convert").PerformClick();
-        window.Until(() => !window.Get<bool>("converting"), 120);
-    }
-
     [Fact]
     public void RetryAfterAFailureConvertsTheFile()
     {
@@ -24,7 +18,7 @@ public class FlowTests
         var source = window.Make("still.png", Window.Picture);
         window.Add(source);
         File.Move(source, source + ".away");
-        Convert(window);
+        window.Convert();
         File.Move(source + ".away", source);
         window.List.SelectAll();
         Assert.True(window.Get<PillButton>("retry").Visible);
@@ -64,7 +58,7 @@ public class FlowTests
         try
         {
             window.Add(window.Make("still.png", Window.Picture));
-            Convert(window);
+            window.Convert();
             window.Key(Keys.Control | Keys.D3);
             var done = window.Jobs[0];
             window.List.SelectAll();
@@ -92,7 +86,7 @@ public class FlowTests
         window.Get<Segmented>("destination").Select(1);
         Assert.Equal("Converted files will be saved next to their source files", window.Status);
         Assert.False(window.Get<LinkLabel>("folderLink").Enabled);
-        Convert(window);
+        window.Convert();
         Assert.Equal(Path.Combine(window.Home, "still.jpg"), window.Jobs[0].Output);
     }
 

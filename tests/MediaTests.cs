@@ -19,12 +19,6 @@ public class MediaTests
         return (lines.Last(), lines.First());
     }
 
-    static void Convert(Window window)
-    {
-        window.Get<PillButton>("convert").PerformClick();
-        window.Until(() => !window.Get<bool>("converting"), 120);
-    }
-
     [Fact]
     public void MediaFilesAreAddedWithTheirFirstFormatAndOthersSkipped()
     {
@@ -70,7 +64,7 @@ public class MediaTests
         window.Add(window.Make("noise.mp4", "-f lavfi -i testsrc=size=1280x720:rate=25:duration=4 -pix_fmt yuv420p"));
         window.Jobs[0].Limit = 150_000;
         window.Jobs[1].Limit = 2_000;
-        Convert(window);
+        window.Convert();
         Assert.Equal("done", window.Jobs[0].State);
         Assert.InRange(new FileInfo(window.Jobs[0].Output!).Length, 1, 150_000);
         Assert.Equal(("limit", "Over limit", Tone.Warn), (window.Jobs[1].State, window.List.Describe(window.Jobs[1]).Status, window.List.Describe(window.Jobs[1]).Tone));
@@ -83,7 +77,7 @@ public class MediaTests
         using var window = new Window();
         window.Add(window.Make("gone.png", Window.Picture));
         File.Delete(window.Jobs[0].Source);
-        Convert(window);
+        window.Convert();
         Assert.Equal(("error", "source"), (window.Jobs[0].State, window.Jobs[0].Reason));
         Assert.Equal("The source file was moved or deleted", window.List.Describe(window.Jobs[0]).Detail);
         var ffmpeg = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe");
@@ -91,7 +85,7 @@ public class MediaTests
         try
         {
             window.Add(window.Make("still.png", Window.Picture));
-            Convert(window);
+            window.Convert();
         }
         finally { File.Move(ffmpeg + ".away", ffmpeg); }
         Assert.Equal("tools", window.Jobs[1].Reason);

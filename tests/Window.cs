@@ -102,6 +102,13 @@ sealed class Window : IDisposable
         return path;
     }
 
+    /// <summary>Presses Convert and waits until the queue has run.</summary>
+    public void Convert()
+    {
+        Get<PillButton>("convert").PerformClick();
+        Until(() => !Get<bool>("converting"), 120);
+    }
+
     public const string Video = "-f lavfi -i testsrc=size=640x360:rate=25:duration=3 -f lavfi -i sine=duration=3 -pix_fmt yuv420p";
     public const string Sound = "-f lavfi -i sine=duration=3";
     public const string Picture = "-f lavfi -i testsrc=size=320x240 -frames:v 1";
