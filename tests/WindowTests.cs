@@ -118,12 +118,22 @@ public class WindowTests
     public void TheLanguageSwitchRelocalizesTheWindow()
     {
         using var window = new Window();
+        window.Add(window.Make("still.png", Window.Picture));
         window.Get<Preferences>("preferences").Language = "zh-Hans";
         window.Call("Localize");
         Assert.Equal("把视频、音频或图片拖到这里", window.List.EmptyTitle);
         Assert.Equal("添加文件", window.Get<PillButton>("addFiles").Text);
+        Assert.Equal("就绪", Painted().Status);
         window.Get<Preferences>("preferences").Language = "en";
         window.Call("Localize");
         Assert.Equal("Add files", window.Get<PillButton>("addFiles").Text);
+        Assert.Equal("Ready", Painted().Status);
+
+        // The first row as a repaint of the list draws it.
+        RowInfo Painted()
+        {
+            window.List.Refresh();
+            return ((RowInfo[])typeof(JobList).GetField("infos", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(window.List)!)[0];
+        }
     }
 }
