@@ -116,6 +116,9 @@ sealed class Popover : ToolStripDropDown
         Body.SelectNextControl(null, true, true, true, true);   // put the keyboard inside straight away
     }
 
+    /// <summary>Enter is left to the hosted field, whose KeyDown applies it; as a dialog key, Mono would click the host and close the sheet.</summary>
+    protected override bool ProcessDialogKey(Keys keyData) => keyData != Keys.Enter && base.ProcessDialogKey(keyData);
+
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);

@@ -80,6 +80,31 @@ sealed class Window : IDisposable
         Application.DoEvents();
     }
 
+    /// <summary>The popover showing now: under Mono it holds the keyboard capture, so keys reach it first.</summary>
+    public static Popover Popover => (Popover)typeof(Application).GetProperty("KeyboardCapture", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+
+    /// <summary>Posts a window message to a control, so it runs through the message loop as the mouse's and the keyboard's do.</summary>
+    public static void Post(Control target, int message, int wParam, int lParam = 0)
+    {
+        var post = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI")!.GetMethods(BindingFlags.Static | BindingFlags.NonPublic)
+            .First(info => info.Name == "PostMessage" && info.GetParameters().Length == 4);
+        post.Invoke(null, [target.Handle, Enum.ToObject(post.GetParameters()[1].ParameterType, message), (IntPtr)wParam, (IntPtr)lParam]);
+    }
+
+    /// <summary>
+    /// Runs the application's own message loop until done holds or the time is up. Unlike
+    /// DoEvents, it gives a popover that holds the keyboard each key first, as a started program does.
+    /// </summary>
+    public static void Run(Func<bool> done, int seconds = 5)
+    {
+        using var context = new ApplicationContext();
+        using var timer = new System.Windows.Forms.Timer { Interval = 10 };
+        var end = DateTime.Now.AddSeconds(seconds);
+        timer.Tick += (_, _) => { if (done() || DateTime.Now > end) context.ExitThread(); };
+        timer.Start();
+        Application.Run(context);
+    }
+
     /// <summary>Adds files as a drop on the window does.</summary>
     public void Add(params string[] files) => Await("Import", (IEnumerable<string>)files);
 

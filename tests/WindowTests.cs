@@ -105,6 +105,16 @@ public class WindowTests
         using var window = new Window();
         window.Add(window.Make("clip.mp4", Window.Video));
         var job = window.Jobs[0];
+        window.List.SelectAll();
+        window.Call("OpenFormats", window.List, (Rectangle?)null);
+        var sheet = Window.Popover;
+        var search = sheet.Stack.Controls.OfType<TextBox>().Single();
+        search.Text = "we";
+        // The pointer crosses the sheet on its way to the search field (WM_MOUSEMOVE), then Enter is typed there (WM_KEYDOWN).
+        Window.Post(sheet, 0x200, 0, sheet.Height / 2 << 16 | sheet.Width / 2);
+        Window.Post(search, 0x100, (int)Keys.Enter);
+        Window.Run(() => job.Format == "WEBM");
+        Assert.Equal("WEBM", job.Format);
         job.State = "error";
         var audio = MediaEngine.Options(job.Media!).First(format => format.Kind == "audio");
         window.Call("ApplyFormat", window.Jobs.GroupBy(_ => "video").First(), audio);
