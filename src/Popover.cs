@@ -127,7 +127,12 @@ sealed class Popover : ToolStripDropDown
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) fade.Dispose();
+        if (disposing)
+        {
+            fade.Dispose();
+            // Only the labels from Heading and Caption hold a font of their own; the rest share the sheet's.
+            foreach (Control c in Stack.Controls) if (c is Label && c.Font != Font) c.Font.Dispose();
+        }
         base.Dispose(disposing);
     }
 
