@@ -159,9 +159,9 @@ sealed class MainForm : Form
             {
                 e.Cancel = true;
                 closing = true;
-                foreach (var process in running.Values)
+                foreach (var token in running.Values)
                 {
-                    process.Cancel();
+                    token.Cancel();
                 }
                 ShowStatus(T("Stopping…", "正在停止…"));
             }
@@ -975,7 +975,7 @@ sealed class MainForm : Form
         switch (job.State)
         {
             case "working":
-                if (running.TryGetValue(job, out var process)) process.Cancel();
+                if (running.TryGetValue(job, out var token)) token.Cancel();
                 break;
             case "error" or "limit" or "cancelled": await Retry([job]); break;
             case "done": RevealSelected(); break;
@@ -1013,7 +1013,7 @@ sealed class MainForm : Form
         var removed = 0;
         foreach (var job in selection)
         {
-            if (running.TryGetValue(job, out var process)) process.Cancel();
+            if (running.TryGetValue(job, out var token)) token.Cancel();
             else { jobs.Remove(job); removed++; }
         }
         Save();
@@ -1029,9 +1029,9 @@ sealed class MainForm : Form
     void StopAll(bool download)
     {
         foreach (var job in jobs.Where(job => job.Download == download && job.State == "waiting")) job.State = "cancelled";
-        foreach (var (job, process) in running.ToArray())
+        foreach (var (job, token) in running.ToArray())
         {
-            if (job.Download == download) process.Cancel();
+            if (job.Download == download) token.Cancel();
         }
         Save();
         RefreshList();
