@@ -759,9 +759,7 @@ sealed class MainForm : Form
             {
                 var chip = new PillButton(Look.Chip) { Text = format.Name, Margin = new Padding(0, 0, 6, 6) };
                 chip.SetChecked(group.All(job => job.Format == format.Name));
-                var apply = group;
-                var picked = format;
-                chip.Click += (_, _) => { ApplyFormat(apply, picked); pop.Close(); };
+                chip.Click += (_, _) => { ApplyFormat(group, format); pop.Close(); };
                 row.Controls.Add(chip);
                 chips.Add((chip, group, format));
             }
