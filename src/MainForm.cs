@@ -1183,13 +1183,12 @@ sealed class MainForm : Form
                     list.Pulse();
                 });
                 SetState(next, "working");
-                var directory = "";
                 try
                 {
                     // Downloads go to the Downloads subfolder. Conversions go beside the source or
                     // into the main folder, according to the setting at the moment this job
                     // starts.
-                    directory = download ? Path.Combine(preferences.Folder, "Downloads") : preferences.SourceFolder ? Path.GetDirectoryName(next.Source)! : preferences.Folder;
+                    var directory = download ? Path.Combine(preferences.Folder, "Downloads") : preferences.SourceFolder ? Path.GetDirectoryName(next.Source)! : preferences.Folder;
                     if (!download && !File.Exists(next.Source)) throw new FileNotFoundException("Source missing", next.Source);
                     if (download)
                     {
